@@ -216,7 +216,7 @@ namespace SteadyCrew
 
         // ---- the four-wide methods -------------------------------
 
-        private static void Fours(string typeName, string method)
+        internal static void Fours(string typeName, string method)
         {
             Type t = AccessTools.TypeByName(typeName);
             // A type missing from the game is skipped with a warning so the other patches still

@@ -142,7 +142,7 @@ namespace SteadyCrew
 
         // Patch a method this plugin needs. Returns false when the target is missing or patching fails,
         // so callers can skip the matching fix instead of aborting everything.
-        internal static bool Patch(MethodBase target, Type owner, string prefix, string postfix, string transpiler, string finalizer)
+        internal static bool Patch(MethodBase target, Type owner, string prefix = null, string postfix = null, string transpiler = null, string finalizer = null)
         {
             if (target == null)
             {
