@@ -143,7 +143,8 @@ public class HUDManager : NetworkBehaviour
     public void SyncAllPlayerLevelsClientRpc(int[] playerLevelNumbers)
     {
         if (!ClientRpc()) return;
-        for (int i = 0; i < playerLevelNumbers.Length; i++) StartOfRound.Instance.allPlayerScripts[i].playerLevel = playerLevelNumbers[i];
+        PlayerControllerB[] all = StartOfRound.Instance.allPlayerScripts;
+        for (int i = 0; i < all.Length; i++) all[i].playerLevel = playerLevelNumbers[i];
     }
 }
 
@@ -159,7 +160,7 @@ public class SoundManager : MonoBehaviour
 
     void Start()
     {
-        for (int i = 0; i < playerVoiceMixers.Length; i++) playerVoiceMixers[i] = diageticMixer.FindMatchingGroups("Voice")[0];
+        for (int i = 0; i < playerVoicePitches.Length; i++) playerVoicePitches[i] = playerVoicePitchTargets[i];
     }
 
     void Update()

@@ -83,7 +83,8 @@ public static class GameWorld
         var mixer = new AudioMixer("PlayerVolume0", "PlayerVolume1", "PlayerVolume2", "PlayerVolume3",
             "PlayerPitch0", "PlayerPitch1", "PlayerPitch2", "PlayerPitch3");
         mixer.groups.Add(new AudioMixerGroup { name = "Master" });
-        mixer.groups.Add(new AudioMixerGroup { name = "Master/Voice" });
+        var voice = new AudioMixerGroup { name = "Master/Voice" };
+        mixer.groups.Add(voice);
         var players = new GameObject[4];
         var scripts = new PlayerControllerB[4];
         var spawns = new Transform[4];
@@ -128,7 +129,7 @@ public static class GameWorld
 
         var sound = Part<SoundManager>("SoundManager");
         sound.diageticMixer = mixer;
-        sound.playerVoiceMixers = new AudioMixerGroup[4];
+        sound.playerVoiceMixers = new[] { voice, voice, voice, voice };
         sound.playerVoicePitchTargets = new float[] { 1f, 1f, 1f, 1f };
         sound.playerVoicePitches = new float[] { 1f, 1f, 1f, 1f };
         sound.playerVoicePitchLerpSpeed = new float[] { 3f, 3f, 3f, 3f };
@@ -142,7 +143,6 @@ public static class GameWorld
         var round = Part<RoundManager>("RoundManager");
         round.gameObject.AddComponent<NetworkObject>().GlobalObjectIdHash = 1002u;
         Part<TimeOfDay>("TimeOfDay");
-        Part<ShipTeleporter>("Teleporter", ship).gameObject.AddComponent<NetworkObject>().GlobalObjectIdHash = 1003u;
         Part<StartMatchLever>("StartGameLever", ship).gameObject.AddComponent<NetworkObject>().GlobalObjectIdHash = 1004u;
         var region = Part<PlayerPhysicsRegion>("PhysicsRegion", ship);
         region.physicsTransform = region.transform;
