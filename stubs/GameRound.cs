@@ -39,6 +39,7 @@ public class StartOfRound : NetworkBehaviour
         nm.OnClientConnectedCallback += OnClientConnect;
         nm.OnClientDisconnectCallback += OnClientDisconnect;
         ClientPlayerList[nm.LocalClientId] = 0;
+        fullyLoadedPlayers.Add(nm.LocalClientId);
         OnPlayerConnectedClientRpc(nm.LocalClientId, 0, new ulong[] { nm.LocalClientId }, 0, Steamworks.SteamClient.SteamId);
     }
 
