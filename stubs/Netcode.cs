@@ -219,6 +219,7 @@ namespace Unity.Netcode
         {
             NetworkObjectId = nextId++;
             IsSpawned = true;
+            if (IsSceneObject == null) IsSceneObject = false;
             NetworkManager.Singleton.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
             NetworkManager.Singleton.SpawnManager.SpawnedObjectsList.Add(this);
         }
