@@ -3,6 +3,7 @@
 // and the calls marked "stand-in" act for them (a connection request, a scene completion).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using Unity.Collections;
 using UnityEngine;
@@ -13,8 +14,7 @@ namespace Unity.Netcode
     public class NetworkConfig
     {
         public byte[] ConnectionData = new byte[0];
-        public int ClientConnectionBufferTimeout = 10;
-        public int LoadSceneTimeOut = 120;
+        public int ClientConnectionBufferTimeout = 10, LoadSceneTimeOut = 120;
         public NetworkTransport NetworkTransport;
     }
 
@@ -32,7 +32,7 @@ namespace Unity.Netcode
         public readonly NetworkConnectionManager ConnectionManager = new NetworkConnectionManager();
         public Action<ConnectionApprovalRequest, ConnectionApprovalResponse> ConnectionApprovalCallback;
         public event Action<ulong> OnClientConnectedCallback, OnClientDisconnectCallback;
-        // Why each client was refused or disconnected, and the ServerRpcs a client sent to the host.
+        // Why each client was refused or disconnected, and the ServerRpcs this client sent to the host.
         public readonly Dictionary<ulong, string> DisconnectReasons = new Dictionary<ulong, string>();
         public readonly List<string> SentToHost = new List<string>();
         ulong nextClientId = 1;
@@ -43,36 +43,27 @@ namespace Unity.Netcode
         void Awake() { Singleton = this; SceneManager = new NetworkSceneManager(this); }
         void Update() { SceneManager.Update(); }
 
-        public bool StartHost()
+        public void StartHost()
         {
             IsServer = IsListening = true;
-            LocalClientId = 0;
-            return Approve(0, NetworkConfig.ConnectionData);
+            RequestConnection(NetworkConfig.ConnectionData, 0);
         }
 
-        public bool StartClient(ulong localClientId)
+        public void StartClient(ulong localClientId)
         {
             IsListening = true;
-            LocalClientId = localClientId;
-            ConnectedClientsIds.Add(localClientId);
-            return true;
+            ConnectedClientsIds.Add(LocalClientId = localClientId);
         }
 
-        // Stand-in: a remote client asks to join with this payload. Returns its client id.
-        public ulong RequestConnection(byte[] payload)
+        // Stand-in: a remote client (or the host itself) asks to join with this payload. Returns its client id.
+        public ulong RequestConnection(byte[] payload, ulong? clientId = null)
         {
-            ulong id = nextClientId++;
-            Approve(id, payload);
-            return id;
-        }
-
-        bool Approve(ulong id, byte[] payload)
-        {
+            ulong id = clientId ?? nextClientId++;
             var response = new ConnectionApprovalResponse { Approved = true };
             ConnectionApprovalCallback?.Invoke(new ConnectionApprovalRequest { ClientNetworkId = id, Payload = payload }, response);
-            if (!response.Approved) { DisconnectReasons[id] = response.Reason; return false; }
-            ConnectionManager.HandleConnectionApproval(id, response);
-            return true;
+            if (response.Approved) ConnectionManager.HandleConnectionApproval(id, response);
+            else DisconnectReasons[id] = response.Reason;
+            return id;
         }
 
         internal void Connected(ulong id) { OnClientConnectedCallback?.Invoke(id); }
@@ -102,7 +93,6 @@ namespace Unity.Netcode
     {
         public SceneEventType SceneEventType;
         public ulong ClientId;
-        public string SceneName;
     }
 
     public class NetworkSceneManager
@@ -110,47 +100,45 @@ namespace Unity.Netcode
         public delegate void SceneEventDelegate(SceneEvent sceneEvent);
         public delegate void OnLoadDelegateHandler(ulong clientId, string sceneName, LoadSceneMode loadSceneMode, AsyncOperation asyncOperation);
         public delegate void OnLoadCompleteDelegateHandler(ulong clientId, string sceneName, LoadSceneMode loadSceneMode);
-
         public event SceneEventDelegate OnSceneEvent;
         public event OnLoadDelegateHandler OnLoad;
         public event OnLoadCompleteDelegateHandler OnLoadComplete;
-        // Stand-in: what a loaded scene holds is made by this, and a load takes this long.
+        // Stand-in: what a loaded scene holds is made by Build, and a load takes LoadTime.
         public static Action<Scene> Build;
         public static float LoadTime = 1f;
+        // The objects each joining client was sent.
         public readonly Dictionary<ulong, List<NetworkObject>> Synchronized = new Dictionary<ulong, List<NetworkObject>>();
-
+        internal Dictionary<uint, Dictionary<int, NetworkObject>> ScenePlacedObjects = new Dictionary<uint, Dictionary<int, NetworkObject>>();
         readonly NetworkManager nm;
         readonly List<(Scene scene, LoadSceneMode mode, AsyncOperation op)> loading = new List<(Scene, LoadSceneMode, AsyncOperation)>();
-        internal Dictionary<uint, Dictionary<int, NetworkObject>> ScenePlacedObjects = new Dictionary<uint, Dictionary<int, NetworkObject>>();
 
         internal NetworkSceneManager(NetworkManager nm) { this.nm = nm; }
 
-        void Raise(SceneEventType type, ulong clientId, string scene)
-        {
-            OnSceneEvent?.Invoke(new SceneEvent { SceneEventType = type, ClientId = clientId, SceneName = scene });
-        }
-
         // Stand-in: a remote client's LoadComplete, UnloadComplete or SynchronizeComplete reached the host.
-        public void ClientCompleted(ulong clientId, SceneEventType type) { Raise(type, clientId, null); }
+        public void ClientCompleted(ulong clientId, SceneEventType type)
+        {
+            OnSceneEvent?.Invoke(new SceneEvent { SceneEventType = type, ClientId = clientId });
+        }
 
         public Scene LoadScene(string sceneName, LoadSceneMode mode)
         {
             var scene = Scene.New(sceneName);
             var op = new AsyncOperation { doneAt = Time.time + LoadTime };
             loading.Add((scene, mode, op));
-            Raise(SceneEventType.Load, nm.LocalClientId, sceneName);
+            ClientCompleted(nm.LocalClientId, SceneEventType.Load);
             OnLoad?.Invoke(nm.LocalClientId, sceneName, mode, op);
             return scene;
         }
 
         public void UnloadScene(Scene scene)
         {
-            Raise(SceneEventType.Unload, nm.LocalClientId, scene.name);
+            ClientCompleted(nm.LocalClientId, SceneEventType.Unload);
             foreach (GameObject g in GameObject.all.ToArray())
                 if (g.scene.handle == scene.handle && g.transform.parent == null) UnityEngine.Object.Destroy(g);
-            Raise(SceneEventType.UnloadComplete, nm.LocalClientId, scene.name);
+            ClientCompleted(nm.LocalClientId, SceneEventType.UnloadComplete);
         }
 
+        // A finished load builds its scene, collects its placed objects (the host spawns them) and says so.
         internal void Update()
         {
             foreach (var l in loading.ToArray())
@@ -162,11 +150,10 @@ namespace Unity.Netcode
                 Build?.Invoke(l.scene);
                 if (l.mode == LoadSceneMode.Additive) Scene.Active = before;
                 PopulateScenePlacedObjects(l.scene, false);
-                if (nm.IsServer)
-                    foreach (Dictionary<int, NetworkObject> held in ScenePlacedObjects.Values)
-                        if (held.TryGetValue(l.scene.handle, out NetworkObject no) && !no.IsSpawned) no.Spawn();
+                foreach (Dictionary<int, NetworkObject> held in ScenePlacedObjects.Values)
+                    if (nm.IsServer && held.TryGetValue(l.scene.handle, out NetworkObject no) && !no.IsSpawned) no.Spawn();
                 OnLoadComplete?.Invoke(nm.LocalClientId, l.scene.name, l.mode);
-                Raise(SceneEventType.LoadComplete, nm.LocalClientId, l.scene.name);
+                ClientCompleted(nm.LocalClientId, SceneEventType.LoadComplete);
             }
         }
 
@@ -188,14 +175,13 @@ namespace Unity.Netcode
         public void SynchronizeNetworkObjects(ulong clientId)
         {
             var sent = Synchronized[clientId] = new List<NetworkObject>();
-            var writer = new FastBufferWriter(1024, Allocator.Temp, 1 << 24);
-            foreach (NetworkObject no in nm.SpawnManager.SpawnedObjectsList)
-            {
-                if (no.CheckObjectVisibility != null && !no.CheckObjectVisibility(clientId)) continue;
-                no.GetMessageSceneObject(clientId).Serialize(writer);
-                sent.Add(no);
-            }
-            writer.Dispose();
+            using (var writer = new FastBufferWriter(1024, Allocator.Temp, 1 << 24))
+                foreach (NetworkObject no in nm.SpawnManager.SpawnedObjectsList)
+                {
+                    if (no.CheckObjectVisibility != null && !no.CheckObjectVisibility(clientId)) continue;
+                    no.GetMessageSceneObject(clientId).Serialize(writer);
+                    sent.Add(no);
+                }
         }
     }
 
@@ -214,28 +200,26 @@ namespace Unity.Netcode
         public bool? IsSceneObject { get; internal set; }
         public delegate bool VisibilityDelegate(ulong clientId);
         public VisibilityDelegate CheckObjectVisibility;
+        static NetworkSpawnManager Spawned => NetworkManager.Singleton.SpawnManager;
 
         public void Spawn()
         {
             NetworkObjectId = nextId++;
             IsSpawned = true;
-            if (IsSceneObject == null) IsSceneObject = false;
-            NetworkManager.Singleton.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
-            NetworkManager.Singleton.SpawnManager.SpawnedObjectsList.Add(this);
+            IsSceneObject = IsSceneObject ?? false;
+            Spawned.SpawnedObjects[NetworkObjectId] = this;
+            Spawned.SpawnedObjectsList.Add(this);
         }
 
         public void Despawn(bool destroy = true)
         {
             IsSpawned = false;
-            NetworkManager.Singleton.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
-            NetworkManager.Singleton.SpawnManager.SpawnedObjectsList.Remove(this);
+            Spawned.SpawnedObjects.Remove(NetworkObjectId);
+            Spawned.SpawnedObjectsList.Remove(this);
             if (destroy) Destroy(gameObject);
         }
 
-        internal SceneObject GetMessageSceneObject(ulong targetClientId)
-        {
-            return new SceneObject { obj = this, isSceneObject = IsSceneObject.Value };
-        }
+        internal SceneObject GetMessageSceneObject(ulong targetClientId) => new SceneObject { obj = this, isSceneObject = IsSceneObject.Value };
 
         internal struct SceneObject
         {
@@ -245,8 +229,7 @@ namespace Unity.Netcode
             public void Serialize(FastBufferWriter writer)
             {
                 writer.WriteValueSafe(obj.NetworkObjectId);
-                writer.WriteValueSafe(obj.GlobalObjectIdHash);
-                writer.WriteValueSafe(isSceneObject ? 1u : 0u);
+                writer.WriteValueSafe(obj.GlobalObjectIdHash | (isSceneObject ? 1UL << 32 : 0));
                 foreach (NetworkBehaviour b in obj.GetComponentsInChildren<NetworkBehaviour>(true)) b.OnSynchronize(writer);
             }
         }
@@ -257,9 +240,9 @@ namespace Unity.Netcode
     public class NetworkBehaviour : MonoBehaviour
     {
         internal __RpcExecStage __rpc_exec_stage;
-        public NetworkObject NetworkObject { get { return GetComponentInParent<NetworkObject>(); } }
-        public bool IsServer { get { return NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer; } }
-        public bool IsOwner { get { return NetworkObject != null && NetworkObject.OwnerClientId == NetworkManager.Singleton.LocalClientId; } }
+        public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
+        public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
+        public bool IsOwner => NetworkObject != null && NetworkObject.OwnerClientId == NetworkManager.Singleton.LocalClientId;
 
         // The data a joining client gets for this behaviour.
         protected internal virtual void OnSynchronize(FastBufferWriter writer) { }
@@ -267,13 +250,12 @@ namespace Unity.Netcode
         // A ServerRpc runs on the host; a client records it as sent.
         protected bool ServerRpc([CallerMemberName] string rpc = null)
         {
-            if (IsServer) return true;
-            NetworkManager.Singleton.SentToHost.Add(rpc);
-            return false;
+            if (!IsServer) NetworkManager.Singleton.SentToHost.Add(rpc);
+            return IsServer;
         }
 
         // A ClientRpc runs on the host at once, on a client only as a message from the host.
-        protected bool ClientRpc() { return IsServer || __rpc_exec_stage == __RpcExecStage.Execute; }
+        protected bool ClientRpc() => IsServer || __rpc_exec_stage == __RpcExecStage.Execute;
 
         // Stand-in: the host's message for this behaviour arrives here.
         public void FromHost(Action rpc)
@@ -285,35 +267,27 @@ namespace Unity.Netcode
         }
     }
 
+    // Writes into a buffer that grows up to maxSize; past it, an OverflowException.
     public class FastBufferWriter : IDisposable
     {
-        byte[] buffer;
+        readonly MemoryStream buffer;
         readonly int maxSize;
-        public int Position { get; private set; }
-        public int Length { get; private set; }
 
         public FastBufferWriter(int size, Allocator allocator, int maxSize = -1)
         {
-            buffer = new byte[size];
+            buffer = new MemoryStream(size);
             this.maxSize = Math.Max(size, maxSize);
         }
 
-        public void Seek(int where) { Position = where; }
-        public void Truncate(int to = -1) { Length = to < 0 ? Position : to; if (Position > Length) Position = Length; }
-        public void Dispose() { buffer = null; }
+        public void Seek(int where) { buffer.Position = where; }
+        public void Truncate(int to = -1) { buffer.SetLength(to < 0 ? buffer.Position : to); }
+        public void Dispose() { buffer.Dispose(); }
 
-        public void WriteBytesSafe(byte[] value)
+        public void WriteValueSafe(ulong value)
         {
-            int end = Position + value.Length;
-            if (end > maxSize) throw new OverflowException("Writing past the end of the buffer");
-            if (end > buffer.Length) Array.Resize(ref buffer, Math.Min(maxSize, Math.Max(end, buffer.Length * 2)));
-            Buffer.BlockCopy(value, 0, buffer, Position, value.Length);
-            Position = end;
-            Length = Math.Max(Length, end);
+            if (buffer.Position + 8 > maxSize) throw new OverflowException("Writing past the end of the buffer");
+            buffer.Write(BitConverter.GetBytes(value), 0, 8);
         }
-
-        public void WriteValueSafe(ulong value) { WriteBytesSafe(BitConverter.GetBytes(value)); }
-        public void WriteValueSafe(uint value) { WriteBytesSafe(BitConverter.GetBytes(value)); }
     }
 }
 

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine.SceneManagement;
 
+// Compiled optimized, as the game is, but never inlined, so that patched methods stay patched.
 [assembly: System.Diagnostics.Debuggable(System.Diagnostics.DebuggableAttribute.DebuggingModes.Default | System.Diagnostics.DebuggableAttribute.DebuggingModes.DisableOptimizations)]
 
 namespace UnityEngine
@@ -21,10 +22,9 @@ namespace UnityEngine
         public string name;
         public HideFlags hideFlags;
 
-        public int GetInstanceID() { return id; }
-        public override bool Equals(object o) { return o is Object b ? this == b : o == null && destroyed; }
-        public override int GetHashCode() { return id; }
-        public override string ToString() { return name; }
+        public int GetInstanceID() => id;
+        public override bool Equals(object o) => o is Object b ? this == b : o == null && destroyed;
+        public override int GetHashCode() => id;
 
         // A destroyed object compares equal to null, as in Unity.
         public static bool operator ==(Object a, Object b)
@@ -32,38 +32,31 @@ namespace UnityEngine
             bool an = a is null || a.destroyed, bn = b is null || b.destroyed;
             return an || bn ? an && bn : ReferenceEquals(a, b);
         }
-        public static bool operator !=(Object a, Object b) { return !(a == b); }
+        public static bool operator !=(Object a, Object b) => !(a == b);
 
         public static void Destroy(Object o)
         {
             if (o is Component c) { c.destroyed = true; c.gameObject.components.Remove(c); return; }
-            if (o is GameObject g)
-            {
-                foreach (Transform t in g.transform.children.ToArray()) Destroy(t.gameObject);
-                foreach (Component k in g.components) k.destroyed = true;
-                g.destroyed = true;
-                g.transform.parent = null;
-                GameObject.all.Remove(g);
-            }
+            var g = (GameObject)o;
+            foreach (Transform t in g.transform.children.ToArray()) Destroy(t.gameObject);
+            foreach (Component k in g.components) k.destroyed = true;
+            g.destroyed = true;
+            g.transform.parent = null;
+            GameObject.all.Remove(g);
         }
 
         public static void DontDestroyOnLoad(Object o)
         {
-            GameObject g = o is Component c ? c.gameObject : (GameObject)o;
-            g.transform.parent = null;
-            foreach (Transform t in g.GetComponentsInChildren<Transform>(true)) t.gameObject.scene = Scene.DontDestroy;
+            foreach (Transform t in ((GameObject)o).GetComponentsInChildren<Transform>(true)) t.gameObject.scene = Scene.DontDestroy;
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType<T>(false); }
+        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
 
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
             var found = new List<T>();
             foreach (GameObject g in GameObject.all.ToArray())
-            {
-                if (!includeInactive && !g.activeInHierarchy) continue;
-                foreach (Component c in g.components) if (c is T t) found.Add(t);
-            }
+                if (includeInactive || g.activeInHierarchy) found.AddRange(g.GetComponents<T>());
             return found.ToArray();
         }
 
@@ -71,13 +64,12 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             var map = new Dictionary<Object, Object>();
-            GameObject root = original is Component oc ? oc.gameObject : (GameObject)(Object)original;
-            GameObject copy = CopyTree(root, parent, map);
-            copy.name = root.name + "(Clone)";
+            GameObject copy = CopyTree((GameObject)(Object)original, parent, map);
+            copy.name += "(Clone)";
             foreach (Object o in map.Values)
                 if (o is Component c) Remap(c, map);
             foreach (Component c in copy.GetComponentsInChildren<Component>(true)) Engine.Send(c, "Awake");
-            return (T)map[original];
+            return (T)(Object)copy;
         }
 
         static GameObject CopyTree(GameObject g, Transform parent, Dictionary<Object, Object> map)
@@ -100,26 +92,27 @@ namespace UnityEngine
             return copy;
         }
 
+        // Fields, arrays and lists that point into the copied hierarchy point at the copies; arrays and lists are copied.
         static void Remap(Component c, Dictionary<Object, Object> map)
         {
+            object To(object v) => v is Object o && map.TryGetValue(o, out Object to) ? to : v;
             for (Type t = c.GetType(); t != typeof(Component); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     object v = f.GetValue(c);
-                    if (v is Object o && map.TryGetValue(o, out Object to)) f.SetValue(c, to);
-                    else if (v is Array a && !(v is byte[]))
+                    if (v is Array a)
                     {
                         var b = (Array)a.Clone();
-                        for (int i = 0; i < b.Length; i++)
-                            if (b.GetValue(i) is Object e && map.TryGetValue(e, out Object te)) b.SetValue(te, i);
-                        f.SetValue(c, b);
+                        for (int i = 0; i < b.Length; i++) b.SetValue(To(b.GetValue(i)), i);
+                        v = b;
                     }
                     else if (v is IList l && v.GetType().IsGenericType)
                     {
                         var n = (IList)Activator.CreateInstance(v.GetType());
-                        foreach (object e in l) n.Add(e is Object eo && map.TryGetValue(eo, out Object te) ? te : e);
-                        f.SetValue(c, n);
+                        foreach (object e in l) n.Add(To(e));
+                        v = n;
                     }
+                    f.SetValue(c, To(v));
                 }
         }
     }
@@ -142,8 +135,7 @@ namespace UnityEngine
             all.Add(this);
         }
 
-        public GameObject gameObject { get { return this; } }
-        public bool activeInHierarchy { get { return activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
+        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { activeSelf = value; }
 
         public T AddComponent<T>() where T : Component, new()
@@ -154,24 +146,22 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() where T : class
+        internal IEnumerable<T> GetComponents<T>() where T : class
         {
-            foreach (Component c in components) if (c is T t) return t;
-            return null;
+            foreach (Component c in components) if (c is T t) yield return t;
         }
+
+        public T GetComponent<T>() where T : class { foreach (T t in GetComponents<T>()) return t; return null; }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class
         {
             var found = new List<T>();
-            Collect(this, includeInactive, found);
+            if (includeInactive || activeSelf)
+            {
+                found.AddRange(GetComponents<T>());
+                foreach (Transform t in transform.children) found.AddRange(t.gameObject.GetComponentsInChildren<T>(includeInactive));
+            }
             return found.ToArray();
-        }
-
-        static void Collect<T>(GameObject g, bool includeInactive, List<T> found) where T : class
-        {
-            if (!includeInactive && !g.activeSelf) return;
-            foreach (Component c in g.components) if (c is T t) found.Add(t);
-            foreach (Transform t in g.transform.children) Collect(t.gameObject, includeInactive, found);
         }
 
         public T GetComponentInParent<T>() where T : class
@@ -186,13 +176,13 @@ namespace UnityEngine
     {
         internal bool started;
         public GameObject gameObject;
-        public Transform transform { get { return gameObject.transform; } }
-        public new string name { get { return gameObject.name; } set { gameObject.name = value; } }
-        public string tag { get { return gameObject.tag; } set { gameObject.tag = value; } }
-        public T GetComponent<T>() where T : class { return gameObject.GetComponent<T>(); }
-        public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class { return gameObject.GetComponentsInChildren<T>(includeInactive); }
-        public T GetComponentInParent<T>() where T : class { return gameObject.GetComponentInParent<T>(); }
-        internal new object MemberwiseClone() { return base.MemberwiseClone(); }
+        public Transform transform => gameObject.transform;
+        public new string name { get => gameObject.name; set => gameObject.name = value; }
+        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
+        public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() where T : class => gameObject.GetComponentInParent<T>();
+        internal new object MemberwiseClone() => base.MemberwiseClone();
     }
 
     public class Transform : Component
@@ -202,11 +192,9 @@ namespace UnityEngine
         public Vector3 position;
         public Transform parent
         {
-            get { return up; }
+            get => up;
             set { up?.children.Remove(this); up = value; up?.children.Add(this); }
         }
-        public int childCount { get { return children.Count; } }
-        public Transform GetChild(int i) { return children[i]; }
     }
 
     public class Behaviour : Component { public bool enabled = true; }
@@ -235,24 +223,19 @@ namespace UnityEngine
     public static class Engine
     {
         internal static readonly List<Coroutine> routines = new List<Coroutine>();
-        static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+        static readonly object NextFrame = new object();
 
         internal static void Send(Component c, string message)
         {
-            if (!(c is MonoBehaviour)) return;
-            var key = (c.GetType(), message);
-            if (!messages.TryGetValue(key, out MethodInfo m))
-                messages[key] = m = c.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            if (m == null) return;
-            object r = m.Invoke(c, null);
-            if (r is IEnumerator e) ((MonoBehaviour)c).StartCoroutine(e);
+            MethodInfo m = c is MonoBehaviour ? c.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) : null;
+            if (m?.Invoke(c, null) is IEnumerator e) ((MonoBehaviour)c).StartCoroutine(e);
         }
 
         public static void Frame(float seconds = 0.1f)
         {
             Time.time += seconds;
             Time.deltaTime = seconds;
-            var live = Object.FindObjectsOfType<MonoBehaviour>();
+            MonoBehaviour[] live = Object.FindObjectsOfType<MonoBehaviour>();
             foreach (MonoBehaviour b in live)
                 if (!b.started && b.enabled && !b.destroyed) { b.started = true; Send(b, "Start"); }
             foreach (MonoBehaviour b in live)
@@ -267,15 +250,16 @@ namespace UnityEngine
             for (float t = 0f; t < seconds - 1e-4f; t += step) Frame(step);
         }
 
+        // Resumes a coroutine: null waits a frame, WaitForSeconds game time, WaitUntil its predicate,
+        // a nested IEnumerator or Coroutine its end.
         internal static void Step(Coroutine c)
         {
             while (!c.done)
             {
                 if (c.owner == null || !c.owner.gameObject.activeInHierarchy) { c.done = true; return; }
-                if (c.wait is WaitForSeconds w && Time.time < w.until) return;
-                if (c.wait is WaitUntil u && !u.predicate()) return;
-                if (c.wait is Coroutine inner && !inner.done) return;
-                if (c.wait == Pending) { c.wait = null; return; }
+                if (c.wait is WaitForSeconds w && Time.time < w.until || c.wait is WaitUntil u && !u.predicate()
+                    || c.wait is Coroutine inner && !inner.done) return;
+                if (c.wait == NextFrame) { c.wait = null; return; }
                 c.wait = null;
                 IEnumerator top = c.stack.Peek();
                 if (!top.MoveNext())
@@ -285,21 +269,18 @@ namespace UnityEngine
                     continue;
                 }
                 object y = top.Current;
+                if (y is WaitForSeconds s) s.until = Time.time + s.seconds;
                 if (y is IEnumerator nested && !(y is WaitUntil)) c.stack.Push(nested);
-                else if (y is WaitForSeconds s) { s.until = Time.time + s.seconds; c.wait = s; }
-                else c.wait = y ?? Pending;
+                else c.wait = y ?? NextFrame;
             }
         }
-
-        static readonly object Pending = new object();
     }
 
     public static class Time
     {
-        public static float time;
-        public static float deltaTime;
-        public static float realtimeSinceStartup { get { return time; } }
-        public static float unscaledTime { get { return time; } }
+        public static float time, deltaTime;
+        public static float realtimeSinceStartup => time;
+        public static float unscaledTime => time;
     }
 
     public class WaitForSeconds
@@ -313,37 +294,32 @@ namespace UnityEngine
     {
         internal readonly Func<bool> predicate;
         public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public object Current { get { return null; } }
-        public bool MoveNext() { return !predicate(); }
+        public object Current => null;
+        public bool MoveNext() => !predicate();
         public void Reset() { }
     }
 
     public class AsyncOperation
     {
         internal float doneAt;
-        public bool isDone { get { return Time.time >= doneAt; } }
+        public bool isDone => Time.time >= doneAt;
     }
 
     public struct Vector3
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Vector3 zero { get { return default; } }
-        public static float Distance(Vector3 a, Vector3 b)
-        {
-            float dx = a.x - b.x, dy = a.y - b.y, dz = a.z - b.z;
-            return (float)Math.Sqrt(dx * dx + dy * dy + dz * dz);
-        }
-        public override string ToString() { return "(" + x + ", " + y + ", " + z + ")"; }
+        public static Vector3 zero => default;
+        public static float Distance(Vector3 a, Vector3 b) => (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
     }
 
     public static class Mathf
     {
-        public static int Clamp(int v, int min, int max) { return Math.Max(min, Math.Min(max, v)); }
-        public static float Clamp01(float v) { return Math.Max(0f, Math.Min(1f, v)); }
-        public static int Min(int a, int b) { return Math.Min(a, b); }
-        public static float Max(float a, float b) { return Math.Max(a, b); }
-        public static float Pow(float f, float p) { return (float)Math.Pow(f, p); }
+        public static int Clamp(int v, int min, int max) => Math.Max(min, Math.Min(max, v));
+        public static float Clamp01(float v) => Math.Max(0f, Math.Min(1f, v));
+        public static int Min(int a, int b) => Math.Min(a, b);
+        public static float Max(float a, float b) => Math.Max(a, b);
+        public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     }
 
     public static class Debug
@@ -367,11 +343,9 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
-        public string lastTrigger;
-        public void SetBool(string name, bool value) { bools[name] = value; }
-        public bool GetBool(string name) { return bools.TryGetValue(name, out bool v) && v; }
-        public void SetTrigger(string name) { lastTrigger = name; }
+        readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        public void SetBool(string name, bool value) { values[name] = value; }
+        public void SetTrigger(string name) { values[name] = true; }
     }
 }
 
@@ -394,12 +368,8 @@ namespace UnityEngine.Audio
             return true;
         }
 
-        public bool GetFloat(string name, out float value) { return values.TryGetValue(name, out value); }
-
-        public AudioMixerGroup[] FindMatchingGroups(string subPath)
-        {
-            return groups.FindAll(g => g.name.Contains(subPath)).ToArray();
-        }
+        public bool GetFloat(string name, out float value) => values.TryGetValue(name, out value);
+        public AudioMixerGroup[] FindMatchingGroups(string subPath) => groups.FindAll(g => g.name.Contains(subPath)).ToArray();
     }
 }
 
@@ -414,7 +384,7 @@ namespace UnityEngine.SceneManagement
         public string name;
         public static Scene Active = New("Menu");
         public static readonly Scene DontDestroy = New("DontDestroyOnLoad");
-        public static Scene New(string name) { return new Scene { handle = ++handles, name = name }; }
+        public static Scene New(string name) => new Scene { handle = ++handles, name = name };
     }
 }
 
