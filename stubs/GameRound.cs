@@ -22,6 +22,8 @@ public class StartOfRound : NetworkBehaviour
     public AudioReverbPreset shipReverb = AudioReverbPreset.Hangar;
     public Scene currentLevelScene;
     int playersRevived;
+    static readonly System.Random random = new System.Random(7);
+    static ulong Local => NetworkManager.Singleton.LocalClientId;
 
     void Awake() { Instance = this; }
 
@@ -38,40 +40,38 @@ public class StartOfRound : NetworkBehaviour
         if (!IsServer) return;
         nm.OnClientConnectedCallback += OnClientConnect;
         nm.OnClientDisconnectCallback += OnClientDisconnect;
-        ClientPlayerList[nm.LocalClientId] = 0;
-        fullyLoadedPlayers.Add(nm.LocalClientId);
-        OnPlayerConnectedClientRpc(nm.LocalClientId, 0, new ulong[] { nm.LocalClientId }, 0, Steamworks.SteamClient.SteamId);
+        ClientPlayerList[Local] = 0;
+        fullyLoadedPlayers.Add(Local);
+        OnPlayerConnectedClientRpc(Local, 0, new[] { Local }, 0, Steamworks.SteamClient.SteamId);
     }
 
-    // ---- connects -------------------------------------------------------
+    // ---- connects: a free slot among four, the player named and controlled ----
 
     void OnClientConnect(ulong clientId)
     {
         int slot = -1;
         for (int i = 0; i < 4; i++)
-            if (!allPlayerScripts[i].isPlayerControlled && !ClientPlayerList.ContainsValue(i)) { slot = i; break; }
+            if (slot < 0 && !allPlayerScripts[i].isPlayerControlled && !ClientPlayerList.ContainsValue(i)) slot = i;
         if (slot < 0) { NetworkManager.Singleton.DisconnectClient(clientId, "No free player slot."); return; }
         ClientPlayerList[clientId] = slot;
-        connectedPlayersAmount = ClientPlayerList.Count - 1;
         ulong[] ids = new ulong[4];
         foreach (KeyValuePair<ulong, int> kv in ClientPlayerList) ids[kv.Value] = kv.Key;
         GameNetworkManager.Instance.steamIds.TryGetValue(clientId, out ulong steamId);
-        OnPlayerConnectedClientRpc(clientId, connectedPlayersAmount, ids, slot, steamId);
+        OnPlayerConnectedClientRpc(clientId, ClientPlayerList.Count - 1, ids, slot, steamId);
     }
 
     public void OnPlayerConnectedClientRpc(ulong clientId, int connectedPlayers, ulong[] connectedPlayerIdsOrdered, int assignedPlayerObjectId, ulong playerSteamId)
     {
         if (!ClientRpc()) return;
         connectedPlayersAmount = connectedPlayers;
+        livingPlayers = connectedPlayers + 1;
         ClientPlayerList[clientId] = assignedPlayerObjectId;
         PlayerControllerB p = allPlayerScripts[assignedPlayerObjectId];
-        p.actualClientId = clientId;
+        p.actualClientId = p.NetworkObject.OwnerClientId = clientId;
         p.playerSteamId = playerSteamId;
         p.isPlayerControlled = true;
-        p.NetworkObject.OwnerClientId = clientId;
         if (Steamworks.SteamClient.Names.TryGetValue(playerSteamId, out string name)) p.playerUsername = name;
-        if (clientId == NetworkManager.Singleton.LocalClientId) GameNetworkManager.Instance.localPlayerController = p;
-        livingPlayers = connectedPlayersAmount + 1;
+        if (clientId == Local) GameNetworkManager.Instance.localPlayerController = p;
         p.quickMenuManager.AddUserToPlayerList(playerSteamId, p.playerUsername, assignedPlayerObjectId);
     }
 
@@ -80,9 +80,8 @@ public class StartOfRound : NetworkBehaviour
         if (!ClientPlayerList.TryGetValue(clientId, out int slot)) return;
         ClientPlayerList.Remove(clientId);
         connectedPlayersAmount = ClientPlayerList.Count - 1;
-        PlayerControllerB p = allPlayerScripts[slot];
-        p.isPlayerControlled = false;
-        p.quickMenuManager.RemoveUserFromPlayerList(slot);
+        allPlayerScripts[slot].isPlayerControlled = false;
+        allPlayerScripts[slot].quickMenuManager.RemoveUserFromPlayerList(slot);
     }
 
     public void SyncShipUnlockablesServerRpc()
@@ -99,12 +98,11 @@ public class StartOfRound : NetworkBehaviour
         for (int i = 0; i < 4; i++) allPlayerScripts[i].currentSuitID = playerSuits[i];
     }
 
-    // ---- the landing ----------------------------------------------------
+    // ---- the landing: moon load, every report, then the level ----
 
     public void StartGameServerRpc()
     {
-        if (!ServerRpc()) return;
-        if (fullyLoadedPlayers.Count >= connectedPlayersAmount + 1) StartGame();
+        if (ServerRpc() && fullyLoadedPlayers.Count >= connectedPlayersAmount + 1) StartGame();
     }
 
     public void StartGame()
@@ -128,17 +126,14 @@ public class StartOfRound : NetworkBehaviour
     // A client's report that it loaded (or unloaded) the moon.
     public void PlayerLoadedServerRpc(ulong clientId)
     {
-        if (!ServerRpc()) return;
-        if (!fullyLoadedPlayers.Contains(clientId)) fullyLoadedPlayers.Add(clientId);
+        if (ServerRpc() && !fullyLoadedPlayers.Contains(clientId)) fullyLoadedPlayers.Add(clientId);
     }
 
     IEnumerator OpenShipDoors()
     {
         yield return new WaitUntil(() => fullyLoadedPlayers.Count >= GameNetworkManager.Instance.connectedPlayers);
-        RoundManager.Instance.GenerateNewLevelClientRpc(Random.Next(), RoundManager.Instance.currentLevel.levelID, 0, 0, new int[0]);
+        RoundManager.Instance.GenerateNewLevelClientRpc(random.Next(), RoundManager.Instance.currentLevel.levelID, 0, 0, new int[0]);
     }
-
-    static readonly System.Random Random = new System.Random(7);
 
     public void SetShipReadyToLand()
     {
@@ -146,7 +141,7 @@ public class StartOfRound : NetworkBehaviour
         shipHasLanded = shipIsLeaving = shipLeftAutomatically = false;
     }
 
-    // ---- the end of the round -------------------------------------------
+    // ---- the end of the round: unload, stats, revive, next day, every revive report ----
 
     public void ShipLeaveAutomatically(bool leavingOnMidnight = false)
     {
@@ -164,7 +159,7 @@ public class StartOfRound : NetworkBehaviour
     {
         fullyLoadedPlayers.Clear();
         NetworkManager.Singleton.SceneManager.UnloadScene(currentLevelScene);
-        PlayerLoadedServerRpc(NetworkManager.Singleton.LocalClientId);
+        PlayerLoadedServerRpc(Local);
         yield return new WaitUntil(() => fullyLoadedPlayers.Count >= GameNetworkManager.Instance.connectedPlayers);
         EndOfGameClientRpc(0, 0, connectedPlayersAmount + 1, 0);
     }
@@ -173,7 +168,7 @@ public class StartOfRound : NetworkBehaviour
     {
         if (!ClientRpc()) return;
         shipHasLanded = false;
-        for (int i = 0; i < allPlayerScripts.Length; i++) allPlayerScripts[i].statusEffectAudio.Stop();
+        foreach (PlayerControllerB p in allPlayerScripts) p.statusEffectAudio.Stop();
         StartCoroutine(EndOfGame(bodiesInsured, connectedPlayersOnServer, scrapCollectedOnServer));
     }
 
@@ -209,14 +204,10 @@ public class StartOfRound : NetworkBehaviour
 
     public void OnShipLandedMiscEvents()
     {
-        if (TimeOfDay.Instance.timeUntilDeadline <= TimeOfDay.Instance.lengthOfDay)
-            HUDManager.Instance.AddTextToChatOnServer("The deadline is tomorrow.", -1);
+        if (TimeOfDay.Instance.timeUntilDeadline <= TimeOfDay.Instance.lengthOfDay) HUDManager.Instance.AddTextToChatOnServer("The deadline is tomorrow.");
     }
 
-    int[] GetEndgameStatsInOrder()
-    {
-        return new int[] { gameStats.daysSpent, gameStats.deaths, gameStats.bodiesInsured };
-    }
+    int[] GetEndgameStatsInOrder() => new[] { gameStats.daysSpent, gameStats.deaths, gameStats.bodiesInsured };
 
     public void PassTimeToNextDay(int connectedPlayersOnServer = 0)
     {
@@ -226,20 +217,17 @@ public class StartOfRound : NetworkBehaviour
 
     public void PlayerHasRevivedServerRpc()
     {
-        if (!ServerRpc()) return;
-        playersRevived++;
+        if (ServerRpc()) playersRevived++;
     }
 
     public void AllPlayersHaveRevivedClientRpc()
     {
-        if (!ClientRpc()) return;
-        SetShipReadyToLand();
+        if (ClientRpc()) SetShipReadyToLand();
     }
 
     public void FirePlayersAfterDeadlineClientRpc(int[] endGameStats, bool abridgedVersion = false)
     {
-        if (!ClientRpc()) return;
-        StartCoroutine(playersFiredGameOver(abridgedVersion));
+        if (ClientRpc()) StartCoroutine(playersFiredGameOver(abridgedVersion));
     }
 
     IEnumerator playersFiredGameOver(bool abridgedVersion)
@@ -272,11 +260,9 @@ public class StartOfRound : NetworkBehaviour
             PlayerControllerB p = allPlayerScripts[i];
             if (!p.isPlayerDead) continue;
             p.statusEffectAudio.Stop();
-            p.isPlayerDead = false;
-            p.isPlayerControlled = true;
+            p.isPlayerDead = p.isInsideFactory = false;
+            p.isPlayerControlled = p.isInElevator = p.isInHangarShipRoom = true;
             p.health = 100;
-            p.isInElevator = p.isInHangarShipRoom = true;
-            p.isInsideFactory = false;
             p.TeleportPlayer(GetPlayerSpawnPosition(i, false));
         }
         foreach (DeadBodyInfo body in FindObjectsOfType<DeadBodyInfo>(true)) Destroy(body.gameObject);
@@ -285,10 +271,7 @@ public class StartOfRound : NetworkBehaviour
         HUDManager.Instance.audioListenerLowPass.enabled = false;
     }
 
-    Vector3 GetPlayerSpawnPosition(int playerNum, bool simpleTeleport = false)
-    {
-        return playerSpawnPositions[playerNum].position;
-    }
+    Vector3 GetPlayerSpawnPosition(int playerNum, bool simpleTeleport = false) => playerSpawnPositions[playerNum].position;
 }
 
 public class EndOfGameStats
