@@ -1,5 +1,6 @@
 // The host's part: BepInEx loads SteadyCrew, the game hosts, and one remote client per name given
-// joins with the payload a SteadyCrew client sends. Prints the roster of every player slot.
+// joins with the payload a SteadyCrew client sends (NAME=TOKEN sends another build token, NAME= none).
+// Prints the roster of every player slot.
 using System;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -10,11 +11,13 @@ GameWorld.Host();
 
 for (int i = 0; i < args.Length; i++)
 {
+    string[] nameToken = (args[i] + "=sc1x8").Split('=');
     ulong steamId = GameWorld.HostSteamId + 10 + (ulong)i;
-    ulong id = GameWorld.Join(args[i], steamId, game.gameVersionNum + "," + steamId + ",sc1x8");
+    string token = nameToken[1] == "" ? "" : "," + nameToken[1];
+    ulong id = GameWorld.Join(nameToken[0], steamId, game.gameVersionNum + "," + steamId + token);
     Engine.Run(0.5f);
     if (Unity.Netcode.NetworkManager.Singleton.DisconnectReasons.TryGetValue(id, out string reason))
-        Console.WriteLine(args[i] + " (client " + id + ") was refused: " + reason);
+        Console.WriteLine(nameToken[0] + " (client " + id + ") was refused: " + reason);
 }
 Engine.Run(3f);
 

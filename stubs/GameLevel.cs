@@ -90,24 +90,26 @@ public class TimeOfDay : MonoBehaviour
 
 public class EnemyAI : NetworkBehaviour
 {
-    public PlayerControllerB targetPlayer;
-    protected static PlayerControllerB[] Players { get { return StartOfRound.Instance.allPlayerScripts; } }
-    protected static bool Alive(PlayerControllerB p) { return p.isPlayerControlled && !p.isPlayerDead; }
+    protected static PlayerControllerB[] Players => StartOfRound.Instance.allPlayerScripts;
+    protected static bool Alive(PlayerControllerB p) => p.isPlayerControlled && !p.isPlayerDead;
+
+    // The nearer of best and p to a point, among living players.
+    protected static PlayerControllerB Closer(Vector3 to, PlayerControllerB best, PlayerControllerB p)
+    {
+        return Alive(p) && (best == null || Vector3.Distance(to, p.transform.position) < Vector3.Distance(to, best.transform.position)) ? p : best;
+    }
 
     public PlayerControllerB GetClosestPlayer()
     {
         PlayerControllerB best = null;
-        for (int i = 0; i < 4; i++)
-            if (Alive(Players[i]) && (best == null || Vector3.Distance(transform.position, Players[i].transform.position) < Vector3.Distance(transform.position, best.transform.position)))
-                best = Players[i];
+        for (int i = 0; i < 4; i++) best = Closer(transform.position, best, Players[i]);
         return best;
     }
 
     public PlayerControllerB[] GetAllPlayersInLineOfSight()
     {
         List<PlayerControllerB> seen = new List<PlayerControllerB>(4);
-        for (int i = 0; i < 4; i++)
-            if (Alive(Players[i])) seen.Add(Players[i]);
+        for (int i = 0; i < 4; i++) if (Alive(Players[i])) seen.Add(Players[i]);
         return seen.ToArray();
     }
 }
@@ -117,8 +119,7 @@ public class CaveDwellerAI : EnemyAI
     public PlayerControllerB[] GetAllPlayerBodiesInLineOfSight()
     {
         List<PlayerControllerB> bodies = new List<PlayerControllerB>(4);
-        for (int i = 0; i < 4; i++)
-            if (Players[i].isPlayerDead) bodies.Add(Players[i]);
+        for (int i = 0; i < 4; i++) if (Players[i].isPlayerDead) bodies.Add(Players[i]);
         return bodies.ToArray();
     }
 }
@@ -130,9 +131,7 @@ public class BushWolfEnemy : EnemyAI
     public PlayerControllerB GetClosestPlayerToNest()
     {
         PlayerControllerB best = null;
-        for (int i = 0; i < 4; i++)
-            if (Alive(Players[i]) && (best == null || Vector3.Distance(nest.position, Players[i].transform.position) < Vector3.Distance(nest.position, best.transform.position)))
-                best = Players[i];
+        for (int i = 0; i < 4; i++) best = Closer(nest.position, best, Players[i]);
         return best;
     }
 }
@@ -144,8 +143,7 @@ public class SpringManAI : EnemyAI
     void Update()
     {
         playersLooking = 0;
-        for (int i = 0; i < 4; i++)
-            if (Alive(Players[i])) playersLooking++;
+        for (int i = 0; i < 4; i++) if (Alive(Players[i])) playersLooking++;
     }
 }
 
@@ -157,32 +155,13 @@ public class DressGirlAI : EnemyAI
     public void ChoosePlayerToHaunt()
     {
         List<PlayerControllerB> alive = new List<PlayerControllerB>();
-        for (int i = 0; i < 4; i++)
-            if (Alive(Players[i])) alive.Add(Players[i]);
+        for (int i = 0; i < 4; i++) if (Alive(Players[i])) alive.Add(Players[i]);
         hauntingPlayer = alive.Count > 0 ? alive[random.Next(alive.Count)] : null;
     }
 }
 
-public class ButlerEnemyAI : EnemyAI
-{
-    public Vector3[] lastSeenPlayerPositions;
-    void Start() { lastSeenPlayerPositions = new Vector3[4]; }
-}
-
-public class ForestGiantAI : EnemyAI
-{
-    public float[] playerStealthMeters;
-    void Start() { playerStealthMeters = new float[4]; }
-}
-
-public class CrawlerAI : EnemyAI
-{
-    public float[] playerCloseness;
-    void Start() { playerCloseness = new float[4]; }
-}
-
-public class BlobAI : EnemyAI
-{
-    public float[] playerTouchTimes;
-    void Start() { playerTouchTimes = new float[4]; }
-}
+// Enemies that keep a value for each player.
+public class ButlerEnemyAI : EnemyAI { public Vector3[] lastSeenPlayerPositions; void Start() { lastSeenPlayerPositions = new Vector3[4]; } }
+public class ForestGiantAI : EnemyAI { public float[] playerStealthMeters; void Start() { playerStealthMeters = new float[4]; } }
+public class CrawlerAI : EnemyAI { public float[] playerCloseness; void Start() { playerCloseness = new float[4]; } }
+public class BlobAI : EnemyAI { public float[] playerTouchTimes; void Start() { playerTouchTimes = new float[4]; } }
