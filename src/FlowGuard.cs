@@ -913,10 +913,10 @@ namespace SteadyCrew
                             // deadline. Only an unmet quota past the deadline fires the crew.
                             if (quota || sor.isChallengeFile)
                             {
-                                // reaching the quota means a new one is due; the
+                                // a quota met by the deadline means a new one is due; the
                                 // original method set it only when its coroutine
                                 // survived to this step
-                                if (!sor.isChallengeFile && !quotaCalled) tod.SetNewProfitQuota();
+                                if (deadline && !sor.isChallengeFile && !quotaCalled) tod.SetNewProfitQuota();
                                 sor.AllPlayersHaveRevivedClientRpc();
                             }
                             else if (deadline)

@@ -190,7 +190,7 @@ public class StartOfRound : NetworkBehaviour
         yield return new WaitUntil(() => playersRevived >= GameNetworkManager.Instance.connectedPlayers);
         playersRevived = 0;
         TimeOfDay tod = TimeOfDay.Instance;
-        if (tod.quotaFulfilled >= tod.profitQuota) tod.SetNewProfitQuota();
+        if (tod.timeUntilDeadline <= 0f && tod.quotaFulfilled >= tod.profitQuota) tod.SetNewProfitQuota();
         else if (tod.timeUntilDeadline <= 0f) { FirePlayersAfterDeadlineClientRpc(GetEndgameStatsInOrder(), false); yield break; }
         AllPlayersHaveRevivedClientRpc();
     }

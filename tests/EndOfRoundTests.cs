@@ -20,10 +20,14 @@ namespace SteadyCrew.Tests
             return Host.Ship;
         }
 
-        [Fact]
-        public void ThrowBeforeTheCoroutineFinishesTheDayByHand()
+        // A met quota is renewed only on the day the deadline is reached.
+        [Theory]
+        [InlineData(3000f, 0)]
+        [InlineData(1000f, 1)]
+        public void ThrowBeforeTheCoroutineFinishesTheDayByHand(float untilDeadline, int quotasFulfilled)
         {
             StartOfRound sor = Landed();
+            TimeOfDay.Instance.timeUntilDeadline = untilDeadline;
             TimeOfDay.Instance.quotaFulfilled = 200;
             sor.allPlayerScripts[0].isPlayerDead = true;
             sor.allPlayerScripts[1].statusEffectAudio = null;
@@ -35,7 +39,7 @@ namespace SteadyCrew.Tests
             sor.PlayerHasRevivedServerRpc();
             Engine.Frame();
             Assert.Equal(1, sor.gameStats.daysSpent);
-            Assert.Equal(1, TimeOfDay.Instance.timesFulfilledQuota);
+            Assert.Equal(quotasFulfilled, TimeOfDay.Instance.timesFulfilledQuota);
             Assert.True(sor.inShipPhase);
             Assert.True(Host.Logged("End-of-round recovery finished (host)."));
         }
