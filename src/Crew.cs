@@ -41,8 +41,8 @@ namespace SteadyCrew
             get
             {
                 StartOfRound sor = StartOfRound.Instance;
-                PlayerControllerB[] ships = ((object)sor != null) ? sor.allPlayerScripts : null;
-                return (ships != null) ? ships.Length : Vanilla;
+                PlayerControllerB[] players = ((object)sor != null) ? sor.allPlayerScripts : null;
+                return (players != null) ? players.Length : Vanilla;
             }
         }
 

@@ -199,16 +199,16 @@ namespace SteadyCrew
                 // lacking the mod.
                 string payload = request.Payload != null
                     ? System.Text.Encoding.ASCII.GetString(request.Payload) : "";
-                string want = null;
+                string clientToken = null;
                 foreach (string part in payload.Split(','))
-                    if (part.StartsWith("sc", StringComparison.Ordinal)) want = part;
+                    if (part.StartsWith("sc", StringComparison.Ordinal)) clientToken = part;
 
-                if (want == Crew.Token) return;
+                if (clientToken == Crew.Token) return;
 
                 response.Approved = false;
-                response.Reason = want == null
+                response.Reason = clientToken == null
                     ? "This lobby needs the SteadyCrew mod (1.0.1)."
-                    : "SteadyCrew version mismatch: host " + Crew.Token + ", you " + want + ".";
+                    : "SteadyCrew version mismatch: host " + Crew.Token + ", you " + clientToken + ".";
                 Plugin.Say("Join refused: " + response.Reason);
             }
             catch (Exception e) { Plugin.Log.LogError("approval: " + e); }

@@ -893,8 +893,8 @@ namespace SteadyCrew
                     // reported or ReviveTimeout passes. With a timeout of zero or less it does not
                     // wait.
                     SetRevived(sor, Revived(sor) + 1);
-                    float give = Now;
-                    while (sor != null && Revived(sor) < Expected().Count && Now - give < Plugin.ReviveTimeout.Value)
+                    float waitStart = Now;
+                    while (sor != null && Revived(sor) < Expected().Count && Now - waitStart < Plugin.ReviveTimeout.Value)
                     {
                         yield return null;
                     }

@@ -113,15 +113,15 @@ internal static class NetTuning
             {
                 nm.NetworkConfig.LoadSceneTimeOut = 240;
             }
-            var uts = __instance.GetComponent<UnityTransport>();
-            if (uts == null)
+            var transport = __instance.GetComponent<UnityTransport>();
+            if (transport == null)
             {
-                uts = nm.NetworkConfig.NetworkTransport as UnityTransport;
+                transport = nm.NetworkConfig.NetworkTransport as UnityTransport;
             }
             // Raised to a floor of 1024 packets; a larger value is kept.
-            if (uts != null && uts.MaxPacketQueueSize < 1024)
+            if (transport != null && transport.MaxPacketQueueSize < 1024)
             {
-                uts.MaxPacketQueueSize = 1024;
+                transport.MaxPacketQueueSize = 1024;
             }
             Plugin.Dbg("Netcode: handshake timeout " + nm.NetworkConfig.ClientConnectionBufferTimeout +
                 "s, scene timeout " + nm.NetworkConfig.LoadSceneTimeOut + "s.");
@@ -158,17 +158,17 @@ internal static class NetTuning
             {
                 SteamNetworkingUtils.SendBufferSize = buffer;
             }
-            // This holds milliseconds: 30 gives 30,000, and the log divides by 1000 again.
-            var seconds = Plugin.SteamTimeoutSeconds.Value * 1000;
-            if (seconds > 0)
+            // Seconds to milliseconds: 30 gives 30,000, and the log divides by 1000 again.
+            var milliseconds = Plugin.SteamTimeoutSeconds.Value * 1000;
+            if (milliseconds > 0)
             {
-                if (SteamNetworkingUtils.Timeout < seconds)
+                if (SteamNetworkingUtils.Timeout < milliseconds)
                 {
-                    SteamNetworkingUtils.Timeout = seconds;
+                    SteamNetworkingUtils.Timeout = milliseconds;
                 }
-                if (SteamNetworkingUtils.ConnectionTimeout < seconds)
+                if (SteamNetworkingUtils.ConnectionTimeout < milliseconds)
                 {
-                    SteamNetworkingUtils.ConnectionTimeout = seconds;
+                    SteamNetworkingUtils.ConnectionTimeout = milliseconds;
                 }
             }
             var rate = Plugin.SteamSendRateKB.Value * 1024;

@@ -323,15 +323,15 @@ internal static class Recovery
         Set(p, "voiceMuffledByEnemy", false);
         try
         {
-            var sp = SoundManager.Instance;
-            sp.earsRingingTimer = 0f;
+            var sound = SoundManager.Instance;
+            sound.earsRingingTimer = 0f;
             // The index is checked against the array, so a slot beyond its end only gets its pitch
             // set.
-            if (i < sp.playerVoicePitchTargets.Length)
+            if (i < sound.playerVoicePitchTargets.Length)
             {
-                sp.playerVoicePitchTargets[i] = 1f;
+                sound.playerVoicePitchTargets[i] = 1f;
             }
-            sp.SetPlayerPitch(1f, i);
+            sound.SetPlayerPitch(1f, i);
         }
         catch (Exception)
         {
