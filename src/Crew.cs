@@ -25,8 +25,7 @@ namespace SteadyCrew
         // in use are skipped.
         private const uint HashBase = 1548615680u;
         private static readonly FieldInfo HashField =
-            typeof(NetworkObject).GetField("GlobalObjectIdHash",
-                BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            typeof(NetworkObject).GetField("GlobalObjectIdHash", Plugin.Any);
 
         public static bool Active;
 

@@ -134,7 +134,7 @@ namespace SteadyCrew
                     other.gameObject.name != "spine.002") return true;
                 DeadBodyInfo b = other.GetComponentInParent<DeadBodyInfo>();
                 // The first four players keep the game's handling.
-                if (b == null || b.playerObjectId < 4) return true;
+                if (b == null || b.playerObjectId < Crew.Vanilla) return true;
                 if (GameNetworkManager.Instance.localPlayerController == null) return true;
                 if (!b.isParentedToPhysicsRegion)
                     b.SetPhysicsParent(__instance.physicsTransform, __instance.physicsCollider);
@@ -156,7 +156,7 @@ namespace SteadyCrew
         {
             try
             {
-                lobby.SetData("steadycrew", Crew.Token);
+                lobby.SetData(Crew.LobbyKey, Crew.Token);
                 // MaxMembers is set again here in case the created lobby does not match the limit
                 // passed at creation.
                 if (lobby.MaxMembers != Crew.HostLimit) lobby.MaxMembers = Crew.HostLimit;
@@ -207,7 +207,7 @@ namespace SteadyCrew
 
                 response.Approved = false;
                 response.Reason = clientToken == null
-                    ? "This lobby needs the SteadyCrew mod (1.0.1)."
+                    ? "This lobby needs the SteadyCrew mod (" + Plugin.Version + ")."
                     : "SteadyCrew version mismatch: host " + Crew.Token + ", you " + clientToken + ".";
                 Plugin.Say("Join refused: " + response.Reason);
             }

@@ -127,17 +127,16 @@ namespace SteadyCrew
             Plugin.Patch(Plugin.M(typeof(StartOfRound), "EndOfGame"), Me, postfix: "EndCoroutinePostfix");
             // If several nested types match, the last one found is used.
             Type endClass = null;
-            foreach (var n in typeof(StartOfRound).GetNestedTypes(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            foreach (var n in typeof(StartOfRound).GetNestedTypes(Plugin.Any))
             {
                 if (n.Name.StartsWith("<EndOfGame>d__", StringComparison.Ordinal)) endClass = n;
             }
             // This return only skips the MoveNext finalizer; every patch above is already applied.
             if (endClass == null) { Plugin.Warn("EndOfGame coroutine class not found - its recovery is off."); return; }
-            const BindingFlags all = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-            machineThis = endClass.GetField("<>4__this", all);
-            machineBodies = endClass.GetField("bodiesInsured", all);
-            machinePlayers = endClass.GetField("connectedPlayersOnServer", all);
-            Plugin.Patch(endClass.GetMethod("MoveNext", all), Me,
+            machineThis = endClass.GetField("<>4__this", Plugin.Any);
+            machineBodies = endClass.GetField("bodiesInsured", Plugin.Any);
+            machinePlayers = endClass.GetField("connectedPlayersOnServer", Plugin.Any);
+            Plugin.Patch(endClass.GetMethod("MoveNext", Plugin.Any), Me,
                 finalizer: "EndStepFinalizer");
         }
 
@@ -146,7 +145,7 @@ namespace SteadyCrew
         private static void HookWaits(Type type, string prefix, Wait kind)
         {
             int hooked = 0;
-            foreach (var m in type.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            foreach (var m in type.GetMethods(BindingFlags.DeclaredOnly | Plugin.Any))
             {
                 // Only the compiler-generated lambdas with the bool condition
                 // (no parameters) that read the client count.
@@ -509,7 +508,7 @@ namespace SteadyCrew
         // ---- a late generation -------------------------------------------------
 
         private static readonly FieldInfo StageField =
-            typeof(NetworkBehaviour).GetField("__rpc_exec_stage", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            typeof(NetworkBehaviour).GetField("__rpc_exec_stage", Plugin.Any);
         private static readonly MethodInfo GenerateRpc =
             AccessTools.Method(typeof(RoundManager), "GenerateNewLevelClientRpc");
         private static readonly MethodInfo FinishRpc =
