@@ -405,7 +405,7 @@ internal static class NetTuning
                 {
                     // Written through reflection; the boxed false marks the object as a prefab
                     // instance.
-                    IsSceneObject.SetValue(no, (bool?)false);
+                    IsSceneObject.SetValue(no, false);
                     Plugin.Warn("Spawned object '" + no.name + "' had no scene/prefab flag and would have broken the join - marked as a prefab instance.");
                 }
             }

@@ -23,7 +23,7 @@ internal static class Recovery
         {
             // Search the whole hierarchy. Nothing dumps the log when a field is missing,
             // so a name is checked against a real install before it is relied on.
-            var fi = HarmonyLib.AccessTools.Field(target.GetType(), field);
+            var fi = AccessTools.Field(target.GetType(), field);
             if (fi == null)
             {
                 return;
