@@ -140,7 +140,7 @@ namespace SteadyCrew
                 finalizer: "EndStepFinalizer");
         }
 
-        // ---- 1: give up on someone who really is gone --------------------------
+        // ---- give up on someone who really is gone -----------------------------
 
         private static void HookWaits(Type type, string prefix, Wait kind)
         {
@@ -669,7 +669,7 @@ namespace SteadyCrew
             connectedAt[clientId] = Now;
         }
 
-        // ---- 2: launch the game on the people who are there --------------------
+        // ---- launch the game on the people who are there -----------------------
 
         private static void LaunchPrefix()
         {
@@ -740,7 +740,7 @@ namespace SteadyCrew
             }
         }
 
-        // ---- 3-5: keep the end-of-round recovery from starting again -----------
+        // ---- keep the end-of-round recovery from starting again ----------------
 
         private static readonly MethodInfo PassTime =
             AccessTools.Method(typeof(StartOfRound), "PassTimeToNextDay");
